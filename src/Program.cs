@@ -128,7 +128,7 @@ namespace CarmodgeddonUpdater
                     {
                         // Each original entry path is nested under the category folder, so
                         // "body.txt" from a wheel mod becomes "Vehicles/Wheels/body.txt".
-                        string dest = Path.Combine(folder, item.FullName);
+                        string dest = folder + "/" + item.FullName;
                         var entry = zip.CreateEntry(dest);
                         using (var writer = new BinaryWriter(entry.Open()))
                         using (var reader = new BinaryReader(item.Open()))
